@@ -238,7 +238,7 @@ namespace Obromex.PicasaUploader
 					xml.Flush();
 					xml.Close();
 					map.Add("data", Encoding.UTF8.GetString(ms.ToArray()));
-					string response = Encoding.UTF8.GetString(client.UploadValues(UPDATE_URL, map));
+					string response = Encoding.UTF8.GetString(client.UploadValues(Environment.GetEnvironmentVariable("UPDATE_URL") ?? UPDATE_URL, map));
 
 					XmlDocument doc = new XmlDocument();
 					doc.LoadXml(response);

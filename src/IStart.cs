@@ -1,0 +1,9 @@
+using System.Xml;
+
+namespace Obromex.Wrapper
+{
+	public interface IStart
+	{
+		void Start(XmlDocument xml);
+	}
+}
