@@ -63,8 +63,9 @@ public class UpdateServer
 				new XElement("message", Message),
 				new XElement("exit", Exit ? 1 : 0),
 				canUpdate ? new XElement("updateInfo", new XElement("description", News), new XElement("url", Url ?? ModuleUrl)) : null);
-			Console.WriteLine("POST currentVersion {0}: {1}", current, response.ToString(SaveOptions.DisableFormatting));
-			body = System.Text.Encoding.UTF8.GetBytes(response.ToString());
+			string answer = response.ToString(SaveOptions.DisableFormatting);
+			Console.WriteLine("POST currentVersion {0}: {1}", current, answer);
+			body = System.Text.Encoding.UTF8.GetBytes(answer);
 		}
 		else if (context.Request.Url.AbsolutePath == new Uri(ModuleUrl).AbsolutePath)
 		{
