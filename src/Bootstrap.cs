@@ -96,9 +96,14 @@ namespace Obromex.PicasaUploader
 				AppVersion currentVersion = GetVersionInCache();
 				XmlDocument xml = RepeatedlyDownloadXml(currentVersion);
 
-				UpdateInfo info = UpdateInfo.ParseXml(xml);
+				UpdateInfo info = null;
+				try
+				{
+					info = UpdateInfo.ParseXml(xml);
+				}
+				catch (ApplicationException) { }
 
-				// chyba stahovani xml
+				// chyba stahovani nebo zpracovani xml
 				if (info == null)
 				{
 					bw.ReportProgress(0, false);
@@ -272,7 +277,7 @@ namespace Obromex.PicasaUploader
 			try
 			{
 				if (!File.Exists(GetCacheDllFileName())) return null;
-				Version ver = Assembly.ReflectionOnlyLoadFrom(GetCacheDllFileName()).GetName().Version;
+				Version ver = AssemblyName.GetAssemblyName(GetCacheDllFileName()).Version;
 				return new AppVersion(ver.Major, ver.Minor, ver.Build, ver.Revision);
 			}
 			catch

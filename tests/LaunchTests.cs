@@ -68,6 +68,8 @@ public class LaunchTests : IDisposable
 		Assert.Contains("POST currentVersion 1.0.0.0", output);
 		Assert.DoesNotContain("GET", output);
 		Assert.Contains("main module 1.0.0.0 started", output);
+		// reading the cached version must leave the file free to be replaced (mapped here, locked on Windows)
+		Assert.DoesNotContain(Cache, File.ReadAllText("/proc/self/maps"));
 	}
 
 	[Fact]
