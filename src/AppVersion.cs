@@ -9,15 +9,15 @@ namespace Obromex.PicasaUploader
 
 		public AppVersion(string version)
 		{
-			parts = new int[4];
+			parts = new int[PARTS_COUNT];
 			string[] partsStr = version.Split('.');
 
-			if (partsStr.Length != 4)
+			if (partsStr.Length != PARTS_COUNT)
 			{
 				throw new Exception("Bad version.");
 			}
 
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < PARTS_COUNT; i++)
 			{
 				if (!Int32.TryParse(partsStr[i], out parts[i]))
 				{
@@ -29,7 +29,7 @@ namespace Obromex.PicasaUploader
 
 		public AppVersion(int a, int b, int c, int d)
 		{
-			parts = new int[4];
+			parts = new int[PARTS_COUNT];
 			parts[0] = a;
 			parts[1] = b;
 			parts[2] = c;
@@ -47,7 +47,7 @@ namespace Obromex.PicasaUploader
 
 			AppVersion ver = (AppVersion)obj;
 
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < PARTS_COUNT; i++)
 			{
 				int part = parts[i].CompareTo(ver.parts[i]);
 				if (part != 0)
