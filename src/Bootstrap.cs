@@ -292,7 +292,7 @@ namespace Obromex.PicasaUploader
 			{
 				if (appDir == null)
 				{
-					appDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MivoLin");
+					appDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), APP_DIR_NAME);
 				}
 				return appDir;
 			}
