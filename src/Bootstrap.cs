@@ -201,8 +201,7 @@ namespace Obromex.PicasaUploader
 
 			bw.ProgressChanged += delegate(object sender, System.ComponentModel.ProgressChangedEventArgs e)
 			{
-				bool visible = (bool)e.UserState;
-				progressForm.Visible = visible;
+				progressForm.Visible = (bool)e.UserState;
 			};
 
 			bw.WorkerReportsProgress = true;
