@@ -17,25 +17,25 @@ namespace Obromex.PicasaUploader
 		private bool needUpdate;
 		private string message;
 		private bool exit;
-		private String decription;
+		private String description;
 		private String url;
 
 		public bool CanUpdate { get { return canUpdate; } }
 		public bool NeedUpdate { get { return needUpdate; } }
 		public String Message { get { return message; } }
 		public bool Exit { get { return exit; } }
-		public String Decription { get { return decription; } }
+		public String Description { get { return description; } }
 		public String Url { get { return url; } }
 		public AppVersion LatestVersion { get { return latestVersion; } }
 
-		public UpdateInfo(AppVersion latestVersion, bool canUpdate, bool needUpdate, String message, bool exit, String decription, String url)
+		public UpdateInfo(AppVersion latestVersion, bool canUpdate, bool needUpdate, String message, bool exit, String description, String url)
 		{
 			this.latestVersion = latestVersion;
 			this.canUpdate = canUpdate;
 			this.needUpdate = needUpdate;
 			this.message = message;
 			this.exit = exit;
-			this.decription = decription;
+			this.description = description;
 			this.url = url;
 		}
 
@@ -55,15 +55,15 @@ namespace Obromex.PicasaUploader
 				}
 				catch { }
 				bool exit = xml.SelectSingleNode("/response/exit").InnerText.Trim() == "1";
-				string decription = null;
+				string description = null;
 				string url = null;
 				if (canUpdate)
 				{
-					decription = xml.SelectSingleNode("/response/updateInfo/description").InnerText;
+					description = xml.SelectSingleNode("/response/updateInfo/description").InnerText;
 					url = xml.SelectSingleNode("/response/updateInfo/url").InnerText;
 				}
 
-				return new UpdateInfo(latestVersion, canUpdate, needUpdate, message, exit, decription, url);
+				return new UpdateInfo(latestVersion, canUpdate, needUpdate, message, exit, description, url);
 			}
 			catch (Exception e)
 			{
@@ -142,11 +142,11 @@ namespace Obromex.PicasaUploader
 						bool savedToCache = TrySaveAssembly(assemblyData);
 
 						// je platna zprava o aktualizaci
-						if (currentVersion != null && !String.IsNullOrEmpty(info.Decription))
+						if (currentVersion != null && !String.IsNullOrEmpty(info.Description))
 						{
 							if (savedToCache)
 							{
-								using (NewsForm form = new NewsForm(info.Decription.Trim()))
+								using (NewsForm form = new NewsForm(info.Description.Trim()))
 								{
 									bw.ReportProgress(0, false);
 									form.ShowDialog();

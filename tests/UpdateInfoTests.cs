@@ -20,7 +20,7 @@ public class UpdateInfoTests
 		Assert.Equal("2.0.0.0", info.LatestVersion.ToString());
 		Assert.True(info.CanUpdate && info.NeedUpdate && !info.Exit);
 		Assert.Equal("Zpráva", info.Message);
-		Assert.Equal("Novinky", info.Decription);
+		Assert.Equal("Novinky", info.Description);
 		Assert.Equal("http://127.0.0.1/m.dll", info.Url);
 	}
 
